@@ -34,7 +34,7 @@ public static class BackgroundRemoval
         var pixels = ImageTools.Pixels(picture);
         // Scales by the brightest value actually present, not a fixed 255; at least 1 so an
         // all-black picture doesn't divide by zero.
-        var most = Math.Max(1, pixels.Max());
+        var most = Math.Max(1, (int)pixels.Max());
 
         // NCHW tensor, normalized.
         var input = new DenseTensor<float>([1, 3, Side, Side]);

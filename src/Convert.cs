@@ -1,12 +1,10 @@
 namespace GarroRex;
 
 /// <summary>
-/// The document format, the output-location setting, and the kinds of block a document is read into.
+/// The document format and the kinds of block a document is read into.
 /// </summary>
 
 public enum DocFormat { Docx, Md, Txt, Epub, Html, Pdf, Rtf, Odt }
-
-public enum OutputLocation { NextToOriginal, Downloads, Desktop }
 
 /// <summary>
 /// Paragraph is 0 and Code is 4; inserting a member renumbers those after it.

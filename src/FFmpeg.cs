@@ -402,7 +402,7 @@ public static class VideoEncoder
 	}
 
 	/// <summary>HEVC arguments, or null when no HEVC encoder works. libx265 takes the CRF; the others get a bitrate.</summary>
-	public static string[]? Hevc(int crf, string source, bool tenBit)
+	public static string[]? Hevc(int crf, string source, bool tenBit = false)
 	{
 		var name = HevcName;
 		if (name is null) return null;

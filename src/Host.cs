@@ -56,3 +56,18 @@ public sealed record PhotoAdjustments
     public double Sharpness { get; init; }
     public double Vignette { get; init; }
 }
+
+/// A rectangle in whole pixels.
+public sealed record PixelRect(int X, int Y, int Width, int Height);
+
+/// A stretch of a clip, in seconds.
+public sealed record TimeRange(double Start, double End);
+
+/// An area to redact, in fractions of the picture.
+public sealed record RedactRegion(double X, double Y, double Width, double Height, RedactStyle Style);
+
+/// The annotate editor's answer: a drawn overlay (a PNG path) and the areas to redact.
+public sealed record Annotations(string? OverlayPng, IReadOnlyList<RedactRegion> Regions);
+
+/// One page kept by the organize editor: its index in the source and its added turn in degrees.
+public sealed record PageEdit(int Index, int Rotation = 0);

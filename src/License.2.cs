@@ -5,11 +5,6 @@ using System.Threading.Tasks;
 namespace GarroRex;
 
 /// <summary>
-/// Who gets the Pro features.
-/// </summary>
-public enum Plan { Free, Pro }
-
-/// <summary>
 /// Checks a licence key.
 /// </summary>
 public interface ILicenseVerifier

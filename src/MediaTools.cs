@@ -294,7 +294,7 @@ public static class MediaTools
             // without breaking the chain.
             var next = $"r{i}";
 
-            if (region.Style == RedactStyle.Black)
+            if (region.Style == RedactStyle.Blackout)
             {
                 graph.Add($"[{label}]drawbox=x={rx}:y={ry}:w={rw}:h={rh}:color=black:t=fill[{next}]");
             }

@@ -50,7 +50,7 @@ public static class MetadataTools
             new("camera", "Camera", string.Join(" ", new[] { Exif(ExifTag.Make), Exif(ExifTag.Model) }.Where(s => s.Length > 0)), false),
             new("lens", "Lens", Exif(ExifTag.LensModel), false),
             new("exposure", "Exposure", string.Join("  ", exposure), false),
-            new("title", "Title", Iptc(IptcTag.ObjectName), true),
+            new("title", "Title", Iptc(IptcTag.Title), true),
             new("description", "Description", Iptc(IptcTag.Caption) is { Length: > 0 } cap ? cap : Exif(ExifTag.ImageDescription), true),
             new("author", "Author", Exif(ExifTag.Artist) is { Length: > 0 } artist ? artist : Iptc(IptcTag.Byline), true),
             new("copyright", "Copyright", Exif(ExifTag.Copyright), true),
@@ -132,11 +132,11 @@ public static class MetadataTools
 
         // IPTC fields are cleared first so old values, and repeated keywords, never mix with the
         // new ones.
-        iptc.RemoveValue(IptcTag.ObjectName);
+        iptc.RemoveValue(IptcTag.Title);
         iptc.RemoveValue(IptcTag.Caption);
         iptc.RemoveValue(IptcTag.Byline);
         iptc.RemoveValue(IptcTag.Keyword);
-        if (Text("title") is { } title) iptc.SetValue(IptcTag.ObjectName, title);
+        if (Text("title") is { } title) iptc.SetValue(IptcTag.Title, title);
         if (Text("description") is { } cap) iptc.SetValue(IptcTag.Caption, cap);
         if (Text("author") is { } by) iptc.SetValue(IptcTag.Byline, by);
         // Each comma-separated keyword becomes its own IPTC entry; empty items between commas are

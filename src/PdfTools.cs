@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using ImageMagick;
+using ImageMagick.Drawing;
 using PDFiumCore;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
@@ -62,6 +63,16 @@ public static class PdfTools
     }
 
     static bool initialized;
+
+    /// <summary>A glyph's box on the rendered page, in whole pixels.</summary>
+    sealed record Box(int X, int Y, int Width, int Height)
+    {
+        public Box Union(Box other)
+        {
+            int x = Math.Min(X, other.X), y = Math.Min(Y, other.Y);
+            return new Box(x, y, Math.Max(X + Width, other.X + other.Width) - x, Math.Max(Y + Height, other.Y + other.Height) - y);
+        }
+    }
 
     public static int PageCount(string path)
     {

@@ -1,34 +1,14 @@
 namespace GarroRex;
 
 /// <summary>
-/// Which hotkey is used, if any.
-/// </summary>
-public enum HotkeyChoice { CtrlAltSpace, CtrlShiftSpace, SuperSpace, Off }
-
-/// <summary>
-/// A modifier key.
-/// </summary>
-public enum ModeKey { Shift, Ctrl, Alt, Super }
-
-/// <summary>
 /// What the player opens on.
 /// </summary>
 public enum PlayerMode { Split, Snapshot }
 
 /// <summary>
-/// What repeating the same command does.
-/// </summary>
-public enum RepeatBehavior { CycleSizes, NextDisplay, Nothing }
-
-/// <summary>
 /// How the editor redacts: a solid black fill, a blur, or pixelation.
 /// </summary>
 public enum RedactStyle { Blackout, Blur, Pixelate }
-
-/// <summary>
-/// The Orbit's modes.
-/// </summary>
-public enum OrbitMode { Convert, Tools, Actions }
 
 /// <summary>
 /// The formats a spreadsheet or a slide deck converts to.

@@ -22,7 +22,7 @@ public static class TextExtensions
     public static IEnumerable<string> AllMatches(this string s, string pattern)
         => Regex.Matches(s, pattern).Select(m => m.Value);
 
-    public static string FileSize(long bytes)
+    public static string FileSize(this long bytes)
     {
         string[] units = ["bytes", "KB", "MB", "GB", "TB"];
         double value = bytes;
@@ -32,7 +32,7 @@ public static class TextExtensions
         return unit == 0 ? $"{bytes} bytes" : $"{value:0.#} {units[unit]}";
     }
 
-    public static void WriteFile(string path, string text)
+    public static void WriteFile(this string path, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // UTF-8 without a byte-order mark.

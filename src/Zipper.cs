@@ -8,7 +8,7 @@ namespace GarroRex;
 /// </summary>
 public static class Zipper
 {
-    public static void Write(string path, IEnumerable<(string Name, string Content)> entries)
+    public static void Write(string path, params IEnumerable<(string Name, string Content)> entries)
     {
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         bool first = true;
