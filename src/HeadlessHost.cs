@@ -30,7 +30,7 @@ public sealed class HeadlessHost : IHost
     /// </summary>
     public void CopyFiles(IReadOnlyList<string> paths) => CopyText(string.Join("\n", paths));
 
-    public void Reveal(IReadOnlyList<string> paths) { }
+    public void Reveal(IReadOnlyList<string> paths) => Console.WriteLine("REVEAL: " + string.Join(", ", paths));
 
     /// <summary>
     /// Without the variable the result is null, the same as a cancelled pick.
@@ -40,7 +40,7 @@ public sealed class HeadlessHost : IHost
 
     public void OpenTerminal(string folder) => Console.WriteLine("TERMINAL: " + folder);
 
-    public void Float(IReadOnlyList<string> paths) { }
+    public void Float(IReadOnlyList<string> paths) => Console.WriteLine("FLOAT: " + string.Join(", ", paths));
 
     /// <summary>
     /// Runs the work directly with no progress display; any exception from it passes straight to

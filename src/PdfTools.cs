@@ -184,8 +184,9 @@ public static class PdfTools
                     // char.ConvertFromUtf32 throws on them.
                     string s = code <= 0 || code > 0x10FFFF || code is >= 0xD800 and <= 0xDFFF
                         ? "\uFFFD" : char.ConvertFromUtf32(code);
-                    // Carriage returns become newlines, which is all text blocks split on
-                    if (s == "\r") s = "\n";
+                    // pdfium ends a line with \r\n; the carriage return is dropped, so the \n alone
+                    // is what text blocks split on
+                    if (s == "\r") s = "";
 
                     Box? box = null;
                     if (dpi != null)

@@ -83,4 +83,61 @@ static class Helpers
         string[] select = streams.Length > 0 ? ["-select_streams", streams] : [];
         return Tool("ffprobe", ["-v", "error", .. select, "-show_entries", entries, "-of", "default=nw=1:nk=1", file]).Trim();
     }
+
+    /// <summary>A Letter-sized PDF with real text, one page for each string, lines split on \n.</summary>
+    public static string TextPdf(string dir, string name, params string[] pages)
+    {
+        var path = Path.Combine(dir, name);
+        using (var stream = File.Create(path))
+        using (var document = SkiaSharp.SKDocument.CreatePdf(stream))
+        using (var font = new SkiaSharp.SKFont(SkiaSharp.SKTypeface.FromFamilyName("DejaVu Sans"), 18))
+        using (var paint = new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Black })
+            foreach (var page in pages)
+            {
+                var canvas = document.BeginPage(612, 792);
+                var y = 80f;
+                foreach (var line in page.Split('\n')) { canvas.DrawText(line, 72, y, font, paint); y += 30; }
+                document.EndPage();
+            }
+        return path;
+    }
+
+    /// <summary>A picture holding a QR code of the text, on a white margin.</summary>
+    public static string QrPicture(string dir, string text, string name = "qr.png")
+    {
+        var writer = new ZXing.BarcodeWriterPixelData
+        {
+            Format = ZXing.BarcodeFormat.QR_CODE,
+            Options = new ZXing.Common.EncodingOptions { Width = 240, Height = 240, Margin = 4 },
+        };
+        var data = writer.Write(text);
+        using var image = new ImageMagick.MagickImage();
+        image.ReadPixels(data.Pixels, new ImageMagick.PixelReadSettings((uint)data.Width, (uint)data.Height, ImageMagick.StorageType.Char, "BGRA"));
+        var path = Path.Combine(dir, name);
+        image.Write(path);
+        return path;
+    }
+
+    /// <summary>The files "--run" names in its brackets, as full paths beside the input.</summary>
+    static List<string> Made(string dir, string output)
+        => System.Text.RegularExpressions.Regex.Matches(output[output.LastIndexOf('[')..], "\"([^\"]+)\"")
+            .Select(m => Path.Combine(dir, m.Groups[1].Value)).ToList();
+
+    /// <summary>Runs "--run MODE TITLE FILE…" and gives the one file it made.</summary>
+    public static string RunOne(string mode, string title, params string[] files)
+    {
+        var (code, output) = Cli(["--run", mode, title, .. files]);
+        Assert.True(code == 0 && output.StartsWith("OK"), output);
+        return Assert.Single(Made(Path.GetDirectoryName(files[0])!, output));
+    }
+
+    /// <summary>Runs "--engine OP FILE [EXTRA]" and gives the files it made.</summary>
+    public static List<string> Engine(string op, string file, string extra = "")
+    {
+        var (code, output) = Cli(["--engine", op, file, .. extra.Length > 0 ? new[] { extra } : []]);
+        Assert.True(code == 0 && output.StartsWith("OK"), output);
+        // "OK: a.mp4 1234B, b.mp4 567B"
+        return output.Trim()[4..].Split(", ")
+            .Select(made => Path.Combine(Path.GetDirectoryName(file)!, made[..made.LastIndexOf(' ')])).ToList();
+    }
 }
