@@ -53,10 +53,10 @@ public static class Paginator
         int ordinal = 0; BlockKind? previous = null;
         foreach (var block in doc.Blocks)
         {
-            // The ordinal counts up only across consecutive list items; any other block between
-            // them restarts numbering at 1.
+            // The ordinal counts up only across consecutive numbered list items; any other block
+            // between them, a bullet item too, restarts numbering at 1.
             ordinal = block.Kind == BlockKind.ListItem && previous == BlockKind.ListItem ? ordinal + 1 : 1;
-            previous = block.Kind;
+            previous = block.Ordered ? block.Kind : null;
             var size = block.Kind == BlockKind.Heading ? block.Level switch { 1 => 22f, 2 => 18f, 3 => 15f, _ => 13f } : block.Kind == BlockKind.Code ? 9.5f : 11f;
             var indent = block.Kind is BlockKind.ListItem or BlockKind.Quote ? 18f : 0;
             var runs = block.Runs.ToList();

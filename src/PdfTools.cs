@@ -184,9 +184,8 @@ public static class PdfTools
                     // char.ConvertFromUtf32 throws on them.
                     string s = code <= 0 || code > 0x10FFFF || code is >= 0xD800 and <= 0xDFFF
                         ? "\uFFFD" : char.ConvertFromUtf32(code);
-                    // pdfium ends a line with \r\n; the carriage return is dropped, so the \n alone
-                    // is what text blocks split on
-                    if (s == "\r") s = "";
+                    // Carriage returns become newlines, which is all text blocks split on
+                    if (s == "\r") s = "\n";
 
                     Box? box = null;
                     if (dpi != null)
