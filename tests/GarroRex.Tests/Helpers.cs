@@ -96,7 +96,13 @@ static class Helpers
             {
                 var canvas = document.BeginPage(612, 792);
                 var y = 80f;
-                foreach (var line in page.Split('\n')) { canvas.DrawText(line, 72, y, font, paint); y += 30; }
+                foreach (var line in page.Split('\n'))
+                {
+                    // Cells split on tabs stand in columns 150 points apart.
+                    var cells = line.Split('\t');
+                    for (var i = 0; i < cells.Length; i++) canvas.DrawText(cells[i], 72 + 150 * i, y, font, paint);
+                    y += 30;
+                }
                 document.EndPage();
             }
         return path;

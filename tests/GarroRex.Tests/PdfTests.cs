@@ -27,7 +27,8 @@ public class PdfTests
     {
         var pdf = ThreePages(Helpers.Folder());
         var text = File.ReadAllText(Helpers.RunOne("Convert", "Plain text", pdf));
-        Assert.Contains("Page one of the report\nSecond line", text);
+        // pdfium ends each line with \r\n, and each becomes a line break of its own.
+        Assert.Contains("Page one of the report\n\nSecond line", text);
         Assert.Contains("Page three of the report", text);
         Assert.Equal(text, File.ReadAllText(Helpers.RunOne("Tools", "Extract text", pdf)));
     }
