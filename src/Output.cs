@@ -33,7 +33,7 @@ public static class Output
     /// <summary>
     /// Created on every read, so callers can write into it without checking that it exists.
     /// </summary>
-    static string Downloads
+    public static string Downloads
     {
         get
         {
@@ -243,9 +243,9 @@ public static class Output
 public static class Shell
 {
     public static string Run(string executable, IEnumerable<string> arguments,
-                             string? directory = null, TimeSpan? timeout = null)
+                             string? directory = null, TimeSpan? timeout = null, System.Action<string>? lines = null)
     {
-        var result = Capture(executable, arguments, directory, timeout);
+        var result = Capture(executable, arguments, directory, timeout, lines);
         if (result.ExitCode != 0)
         {
             // Uses the last non-empty stderr line as the error message, usually where tools print
@@ -259,8 +259,10 @@ public static class Shell
 
     public sealed record Result(int ExitCode, string StdOut, string StdErr);
 
+    /// <summary>Runs a tool to its end; <paramref name="lines"/>, when given, hears each line of its
+    /// output as it comes.</summary>
     public static Result Capture(string executable, IEnumerable<string> arguments,
-                                 string? directory = null, TimeSpan? timeout = null)
+                                 string? directory = null, TimeSpan? timeout = null, System.Action<string>? lines = null)
     {
         var info = new ProcessStartInfo(executable)
         {
@@ -275,7 +277,12 @@ public static class Shell
         process.StandardInput.Close(); // tools must never wait on a console that isn't attached
         // Both streams are drained at once, before waiting; reading them one after the other can
         // deadlock once the unread pipe's buffer fills.
-        var std = process.StandardOutput.ReadToEndAsync();
+        var std = lines is null ? process.StandardOutput.ReadToEndAsync() : System.Threading.Tasks.Task.Run(() =>
+        {
+            var all = new System.Text.StringBuilder();
+            while (process.StandardOutput.ReadLine() is { } line) { lines(line); all.AppendLine(line); }
+            return all.ToString();
+        });
         var err = process.StandardError.ReadToEndAsync();
         // Defaults to a six-hour limit; on timeout the whole process tree is killed, so child
         // processes don't linger.
