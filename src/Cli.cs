@@ -51,7 +51,7 @@ public static class Cli
                     Console.WriteLine(typeof(Cli).Assembly.GetName().Version?.ToString(3));
                     return 0;
                 case "--check": return Check();
-                case "--help" or "-h" or "download" or "run" or "convert" or "list" or "help":
+                case "--help" or "-h" or "download" or "run" or "convert" or "list" or "help" or "window":
                     return Command(args);
             }
         }
@@ -140,6 +140,24 @@ public static class Cli
                     License.Shared.Record(OrbitMode.Actions);
                     History.Shared.Record("Downloaded from " + info.Site, new[] { link.AbsoluteUri }, ActionResult.Saved(files));
                     files.ForEach(Console.WriteLine);
+                    return 0;
+                }
+                case "window":
+                {
+                    if (rest.Length == 0) { Console.WriteLine(Usage); return 64; }
+                    var layout = WindowLayouts.FromCliName(rest[0]) ?? throw new OrbitException($"No layout called “{rest[0]}”. Options: " +
+                        string.Join(", ", WindowLayouts.All.Select(l => l.CliName())));
+                    if (!Prefs.Current.WindowManagement) throw new OrbitException("Window management is off. Turn it on in GarroRex's settings first");
+                    // These need the window's earlier frame or another display, which only the app keeps.
+                    if (layout.Rect(default) == null) throw new OrbitException($"“{layout.Name()}” only works from the app");
+                    var xdotool = Shell.Find("xdotool") ?? throw new OrbitException("This needs xdotool — install it from your package manager (e.g. sudo apt install xdotool)");
+                    if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) throw new OrbitException("There is no display to arrange windows on");
+                    var size = Shell.Run(xdotool, ["getdisplaygeometry"]).Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+                    var target = layout.Rect(new ScreenRect(0, 0, size[0], size[1]), Prefs.Current.WindowGap)!.Value;
+                    var window = Shell.Run(xdotool, ["getwindowfocus"]).Trim();
+                    Shell.Run(xdotool, ["windowsize", window, ((int)target.Width).ToString(), ((int)target.Height).ToString()]);
+                    Shell.Run(xdotool, ["windowmove", window, ((int)target.X).ToString(), ((int)target.Y).ToString()]);
+                    Console.WriteLine(layout.Name());
                     return 0;
                 }
                 default:
