@@ -390,6 +390,9 @@ public static class ImageTools
         // JPEG and BMP are written without alpha here, so transparency is flattened onto white.
         if ((format == ImageFormats.Jpg || format == ImageFormats.Bmp) && copy.HasAlpha) Flatten(copy);
         copy.Format = format.Magick;
+        // A density with no unit (a PNG's 1×1 aspect, say) would make every pixel an inch of the
+        // PDF page; such a picture is laid out at 72 dpi instead.
+        if (format == ImageFormats.Pdf && copy.Density.Units == DensityUnit.Undefined) copy.Density = new Density(72, 72, DensityUnit.PixelsPerInch);
         if (!format.Lossless)
             copy.Quality = (uint)Math.Clamp(Math.Round(quality * 100), 1, 100);
         if (format == ImageFormats.Webp) copy.Settings.SetDefine(MagickFormat.WebP, "lossless", "false");

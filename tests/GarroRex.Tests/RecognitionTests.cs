@@ -83,9 +83,9 @@ public class RecognitionTests
     public void ScannedPdfIsReadThroughOcr()
     {
         var dir = Helpers.Folder();
-        using var scan = new MagickImage(Card(dir, face: false));
-        var pdf = Path.Combine(dir, "scan.pdf");
-        PdfTools.WriteImagePdf([scan], pdf);
+        // ffmpeg's PNG carries a density with no unit; the page is laid out at 72 dpi.
+        var pdf = Helpers.RunOne("Convert", "Convert to PDF", Card(dir, face: false));
+        Assert.Equal((900, 600), PdfTools.PageSize(pdf, 0));
         Assert.Contains("Call 555 123 4567", File.ReadAllText(Helpers.RunOne("Tools", "Extract text", pdf)));
         Assert.Contains("Mail ann.lee@example.com", File.ReadAllText(Helpers.RunOne("Convert", "Plain text", pdf)));
     }
