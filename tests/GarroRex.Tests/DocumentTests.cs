@@ -60,6 +60,8 @@ public class DocumentTests
                     var back = DocumentTools.Load(made);
                     Assert.Equal("Trip plan", back.Blocks[0].Plain);
                     Assert.Contains("Second day", back.PlainText);
+                    // The numbered list after the bullets starts again at 1.
+                    if (format == DocFormat.Pdf && source != "txt") Assert.Contains("1. First day", back.PlainText);
                     if (source != "txt" && format is not (DocFormat.Txt or DocFormat.Pdf))
                         Assert.Contains(back.Blocks, b => b.Kind == BlockKind.ListItem && b.Plain == "Gas canister" && b.Level == 1);
                 }
