@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace GarroRex;
 
@@ -195,15 +196,17 @@ public static class FFmpeg
 	{
 		var result = new Dictionary<string, string>();
 		if (Path is not { } ffmpeg) return result;
-		foreach (var line in Shell.Capture(ffmpeg, ["-hide_banner", "-i", path, "-f", "ffmetadata", "-"],
-			timeout: TimeSpan.FromSeconds(30)).StdOut.Split('\n'))
+		// ffmetadata escapes '=', ';', '#', a backslash and a line break with a backslash, so an entry
+		// ends only at a line break behind an even run of backslashes, and its value is unescaped.
+		foreach (var line in Regex.Split(Shell.Capture(ffmpeg, ["-hide_banner", "-i", path, "-f", "ffmetadata", "-"],
+			timeout: TimeSpan.FromSeconds(30)).StdOut, @"(?<=(?<!\\)(?:\\\\)*)\n"))
 		{
 			// Lines starting with ';' are ffmetadata comments, such as the header, and are not
 			// tags.
 			if (line.StartsWith(';')) continue;
 			var eq = line.IndexOf('=');
 			// eq > 0 skips lines with no key; a key that appears twice keeps its last value.
-			if (eq > 0) result[line[..eq].ToLowerInvariant()] = line[(eq + 1)..].TrimEnd('\r');
+			if (eq > 0) result[line[..eq].ToLowerInvariant()] = Regex.Replace(line[(eq + 1)..].TrimEnd('\r'), @"\\(.)", "$1", RegexOptions.Singleline);
 		}
 		return result;
 	}
@@ -219,7 +222,7 @@ public static class FFmpeg
 		// Odd dimensions are rounded down to even, because yuv420p halves chroma in both
 		// directions; e.g. 1081x721 becomes 1080x720.
 		w = w / 2 * 2; h = h / 2 * 2;
-		var inputs = new List<string>(); var filters = new List<string>(); var streams = "";
+		var inputs = new List<string>(); var silent = new List<string>(); var filters = new List<string>(); var streams = "";
 		// Silent sources are appended after the real inputs, so their input indexes start at
 		// paths.Count and count up once per clip without audio.
 		var next = paths.Count;
@@ -234,12 +237,13 @@ public static class FFmpeg
 				// A silent track lasts as long as its clip, or one second when ffmpeg reports no
 				// duration.
 				var seconds = (Duration(paths[i]) ?? 1).ToString(CultureInfo.InvariantCulture);
-				inputs.AddRange(["-f", "lavfi", "-t", seconds, "-i", "anullsrc=r=48000:cl=stereo"]);
+				silent.AddRange(["-f", "lavfi", "-t", seconds, "-i", "anullsrc=r=48000:cl=stereo"]);
 				filters.Add($"[{next}:a]anull[a{i}]");
 				next++;
 			}
 			streams += $"[v{i}][a{i}]";
 		}
+		inputs.AddRange(silent);
 		// Every clip contributes exactly one [v] and one [a] pad in order, which is what concat's
 		// n, v=1 and a=1 require.
 		filters.Add($"{streams}concat=n={paths.Count}:v=1:a=1[v][a]");

@@ -73,10 +73,14 @@ public class MediaTests(Clips clips) : IClassFixture<Clips>
     [Fact]
     public void JoinKeepsEveryClipAndGivesTheSilentOneSound()
     {
-        var joined = Assert.Single(Helpers.Engine("join", clips.Clip, clips.Silent));
+        // Clips join in name order, so the silent copy comes first and silent.mp4 in the middle.
+        var first = Helpers.Media(clips.Dir, "a-silent.mp4", "-i", clips.Silent, "-c", "copy");
+        var joined = Assert.Single(Helpers.Engine("join", first, clips.Clip));
         Assert.InRange(Seconds(joined), 2.9, 3.3);
         Assert.Equal("h264,aac", Codecs(joined));
-        Assert.InRange(Seconds(Helpers.RunOne("Tools", "Join 2 videos", clips.Clip, clips.Silent)), 2.9, 3.3);
+        var four = Helpers.RunOne("Tools", "Join 4 videos", clips.Wide, clips.Silent, clips.Clip, first);
+        Assert.InRange(Seconds(four), 4.9, 5.3);
+        Assert.InRange(double.Parse(Helpers.Probe(four, "stream=duration", "a:0"), System.Globalization.CultureInfo.InvariantCulture), 4.9, 5.3);
     }
 
     [Fact]
@@ -153,12 +157,15 @@ public class MediaTests(Clips clips) : IClassFixture<Clips>
     {
         foreach (var file in new[] { clips.Clip, Helpers.RunOne("Convert", "Convert to MP3", clips.Stereo) })
         {
-            var (_, output) = Helpers.Cli("--meta", file, "title=New title", "artist=Ann Lee");
+            var (_, output) = Helpers.Cli("--meta", file, "title=New = Title; #1 \\", "artist=Ann Lee");
+            Assert.Contains("Title: New = Title; #1 \\", output);
             Assert.Contains("Duration: 0:00:02", output);
             var copy = Path.Combine(Path.GetDirectoryName(file)!, output.Trim().Split("-> ")[^1]);
             Assert.NotEqual(file, copy);
-            var tags = FFmpeg.Tags(copy);
-            Assert.Equal(("New title", "Ann Lee"), (tags["title"], tags["artist"]));
+            // Another field edited keeps the title as typed.
+            var again = Helpers.Cli("--meta", copy, "artist=Bo").Output;
+            var tags = FFmpeg.Tags(Path.Combine(Path.GetDirectoryName(file)!, again.Trim().Split("-> ")[^1]));
+            Assert.Equal(("New = Title; #1 \\", "Bo"), (tags["title"], tags["artist"]));
         }
     }
 
