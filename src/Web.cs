@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Net;
 using System.Text.Json;
 
 namespace GarroRex;
@@ -49,7 +50,18 @@ public static class WebDownload
         }
 
         log("Asking yt-dlp what the page holds…");
-        var json = await Task.Run(() => Shell.Run(YtDlp, [.. Common(), "-J", link.AbsoluteUri], timeout: TimeSpan.FromMinutes(5)));
+        string json;
+        try { json = await Task.Run(() => Shell.Run(YtDlp, [.. Common(), "-J", link.AbsoluteUri], timeout: TimeSpan.FromMinutes(5))); }
+        catch (OrbitException)
+        {
+            // Nothing for yt-dlp on this page: it is still a page, with its title and perhaps a picture,
+            // the og:image first and then the first <img>.
+            var html = await response.Content.ReadAsStringAsync();
+            string? Find(string pattern) => html.FirstMatch("(?i)" + pattern) is { } found ? WebUtility.HtmlDecode(found).Trim() : null;
+            var picture = Find(@"<meta[^>]+og:image[^>]*?content=[""']([^""']+)") ?? Find(@"<img[^>]+?src=[""']([^""']+)");
+            log("No video on this page");
+            return new WebInfo(link, link.Host, false, false, NameOf(Find(@"<title[^>]*>([^<]*)"), link), picture, null);
+        }
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
         string? Text(JsonElement element, string property) => element.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
@@ -85,10 +97,11 @@ public static class WebDownload
         var height = maxHeight is { } h ? $"[height<=?{h}]" : "";
         List<string> args = [.. Common(), "--newline", "-o", "%(id)s.%(ext)s"];
         if (FFmpeg.Path is { } ffmpeg) args.AddRange(["--ffmpeg-location", ffmpeg]);
-        // The best video with sound no taller than asked, as MP4; or the sound alone, as MP3.
+        // The best video with sound no taller than asked, else the best there is (scaled below), as MP4;
+        // or the sound alone, as MP3.
         args.AddRange(mode == DownloadMode.Audio
             ? ["-f", "ba/b", "-x", "--audio-format", "mp3"]
-            : ["-f", $"bv*{height}+ba/b{height}/bv*{height}", "--merge-output-format", "mp4", "--remux-video", "mp4"]);
+            : ["-f", $"bv*{height}+ba/b{height}/bv*{height}/bv*+ba/b", "--merge-output-format", "mp4", "--remux-video", "mp4"]);
         args.Add(info.Link.AbsoluteUri);
         var ext = mode == DownloadMode.Audio ? "mp3" : "mp4";
 

@@ -16,6 +16,13 @@ public sealed class Site : IDisposable
         Helpers.Picture(Root, "photo.jpg");
         File.WriteAllText(Path.Combine(Root, "page.html"),
             "<!DOCTYPE html><html><head><title>Holiday</title></head><body><video controls src=\"clip.mp4\"></video></body></html>");
+        File.WriteAllText(Path.Combine(Root, "photopage.html"), "<html><head><title>Beach &amp; Sun</title>"
+            + "<meta property=\"og:image\" content=\"photo.jpg\"></head><body><img src=\"gone.jpg\"></body></html>");
+        File.WriteAllText(Path.Combine(Root, "plain.html"), "<html><head><title>Plain</title></head><body>Text</body></html>");
+        // An HLS stream whose one format says it is 640x480.
+        Helpers.Media(Root, "stream.m3u8", "-f", "lavfi", "-i", "testsrc=s=640x480:r=25:d=2", "-f", "lavfi", "-i", "sine=d=2",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", "-f", "hls", "-hls_playlist_type", "vod", "-master_pl_name", "master.m3u8");
+        File.WriteAllText(Path.Combine(Root, "hls.html"), "<html><body><video src=\"master.m3u8\"></video></body></html>");
         var port = 20000 + Random.Shared.Next(20000);
         Address = $"http://127.0.0.1:{port}/";
         listener.Prefixes.Add(Address);
@@ -84,6 +91,27 @@ public class DownloadTests(Site site) : IClassFixture<Site>
     {
         var (_, _, files, _) = Download(site.Address + "page.html", "video", "240");
         Assert.Equal("320\n240", Helpers.Probe(Assert.Single(files), "stream=width,height", "v:0"));
+        // Every format of the stream is taller than asked: the best is taken and scaled.
+        var (code, output, stream, _) = Download(site.Address + "hls.html", "video", "240");
+        Assert.True(code == 0, output);
+        Assert.Equal("320\n240", Helpers.Probe(Assert.Single(stream), "stream=width,height", "v:0"));
+        Assert.Equal("aac", Helpers.Probe(stream[0], "stream=codec_name", "a:0"));
+    }
+
+    [Fact]
+    public void APageWithoutVideoGivesItsPictureOrItself()
+    {
+        var (code, _, photo, history) = Download(site.Address + "photopage.html");
+        Assert.Equal(0, code);
+        Assert.EndsWith("Beach & Sun.jpg", Assert.Single(photo));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(site.Root, "photo.jpg")), File.ReadAllBytes(photo[0]));
+        Assert.Equal(1, history);
+        var (_, _, page, _) = Download(site.Address + "photopage.html", "original");
+        Assert.Equal(File.ReadAllBytes(Path.Combine(site.Root, "photopage.html")), File.ReadAllBytes(Assert.Single(page)));
+        var (none, message, files, _) = Download(site.Address + "plain.html");
+        Assert.Equal(1, none);
+        Assert.Contains("No picture found at this address", message);
+        Assert.Empty(files);
     }
 
     [Fact]
