@@ -86,6 +86,20 @@ public class DocumentTests
     }
 
     [Fact]
+    public void NumberedListsStartAgainInDocxAndRtf()
+    {
+        var dir = Helpers.Folder();
+        var source = Path.Combine(dir, "lists.md");
+        File.WriteAllText(source, "1. apple\n2. banana\n\nA paragraph.\n\n1. cherry\n\n- bullet\n\n1. elder\n");
+        foreach (var format in new[] { "DOCX", "RTF" })
+        {
+            var text = File.ReadAllText(LibreOffice.ConvertTo(Helpers.RunOne("Convert", "Convert to " + format, source), "txt", Helpers.Folder()));
+            Assert.Equal(["1. apple", "2. banana", "A paragraph.", "1. cherry", "• bullet", "1. elder"],
+                text.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries));
+        }
+    }
+
+    [Fact]
     public void PdfBecomesWordSlidesSheetEbookAndMarkdown()
     {
         var dir = Helpers.Folder();
