@@ -109,13 +109,14 @@ public static class ArchiveTools
     public static string Create(IReadOnlyList<string> paths, string format)
     {
         if (paths.Count == 0) throw new OrbitException("Nothing to archive");
-        string first = paths[0];
+        // The trailing separator is trimmed, or the archive would be staged inside the folder it
+        // packs and GetFileName would return "".
+        string first = paths[0].TrimEnd(Path.DirectorySeparatorChar);
         string folder = Output.Directory(first);
-        // One folder names the archive after itself; the trailing separator is trimmed, or
-        // GetFileName would return "". One file drops its extension, and several items give
-        // "Archive".
+        // One folder names the archive after itself. One file drops its extension, and several
+        // items give "Archive".
         string name = paths.Count == 1
-            ? Directory.Exists(first) ? Path.GetFileName(first.TrimEnd(Path.DirectorySeparatorChar)) : Path.GetFileNameWithoutExtension(first)
+            ? Directory.Exists(first) ? Path.GetFileName(first) : Path.GetFileNameWithoutExtension(first)
             : "Archive";
 
         switch (format)

@@ -103,6 +103,10 @@ public class FileTests
         Assert.Contains("REVEAL: " + file, Run("Show in Files"));
         var zip = Helpers.RunOne("Actions", "Zip", file);
         Assert.Contains("notes.txt", Helpers.Tool("bsdtar", "-tf", zip));
+        // A folder named as a shell's completion writes it is zipped beside itself.
+        Write(Directory.CreateDirectory(Path.Combine(dir, "fold")).FullName, "a.txt", "hi");
+        Assert.StartsWith("OK", Helpers.Cli("--run", "Actions", "Zip", Path.Combine(dir, "fold") + "/").Output);
+        Assert.Contains("fold/a.txt", Helpers.Tool("bsdtar", "-tf", Path.Combine(dir, "fold.zip")));
     }
 
     [Fact]
