@@ -50,8 +50,8 @@ public static class WebDownload
         }
 
         log("Asking yt-dlp what the page holds…");
-        string json;
-        try { json = await Task.Run(() => Shell.Run(YtDlp, [.. Common(), "-J", link.AbsoluteUri], timeout: TimeSpan.FromMinutes(5))); }
+        var (ytDlp, json) = (YtDlp, "");
+        try { json = await Task.Run(() => Shell.Run(ytDlp, [.. Common(), "-J", link.AbsoluteUri], timeout: TimeSpan.FromMinutes(5))); }
         catch (OrbitException)
         {
             // Nothing for yt-dlp on this page: it is still a page, with its title and perhaps a picture,
