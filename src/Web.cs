@@ -50,7 +50,8 @@ public static class WebDownload
         }
 
         log("Asking yt-dlp what the page holds…");
-        var (ytDlp, json) = (YtDlp, "");
+        var ytDlp = YtDlp;
+        string json;
         try { json = await Task.Run(() => Shell.Run(ytDlp, [.. Common(), "-J", link.AbsoluteUri], timeout: TimeSpan.FromMinutes(5))); }
         catch (OrbitException)
         {
