@@ -286,8 +286,9 @@ public static class MediaTools
             if (x2 <= x1 || y2 <= y1) continue;
 
             // With a 1920 wide frame, x 0.1 to 0.35 gives rx 192 and rw 480, both even.
-            var rx = Clamp(x1 * fw);
-            var ry = Clamp(y1 * fh);
+            // The origin is only rounded down to even, so a box from the edge starts at 0.
+            var rx = (int)(x1 * fw / 2) * 2;
+            var ry = (int)(y1 * fh / 2) * 2;
             var rw = Clamp((x2 - x1) * fw);
             var rh = Clamp((y2 - y1) * fh);
             // The output label is named after the loop index, so skipped regions leave gaps
@@ -314,6 +315,7 @@ public static class MediaTools
             // The next region reads this label, so it sees every box drawn before it.
             label = next;
         }
+        if (label == "0:v" && annotations.OverlayPng == null) throw new OrbitException("Nothing was marked");
 
         // Drawn marks are one transparent picture for the whole recording, a second input scaled
         // to the frame and composited over the last region.

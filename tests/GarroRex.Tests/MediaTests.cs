@@ -84,7 +84,7 @@ public class MediaTests(Clips clips) : IClassFixture<Clips>
     }
 
     [Fact]
-    public void VideoEditorsTrimSplitFrameCropAndSpeed()
+    public void VideoEditorsTrimSplitFrameCropSpeedAndRedact()
     {
         Assert.InRange(Seconds(Assert.Single(Helpers.Engine("trim", clips.Clip, "1.5"))), 0.9, 1.1);
         var parts = Helpers.Engine("split", clips.Clip, "1");
@@ -101,6 +101,10 @@ public class MediaTests(Clips clips) : IClassFixture<Clips>
         Assert.InRange(Seconds(Assert.Single(Helpers.Engine("speed", clips.Silent, "0.5"))), 1.8, 2.2);
         Assert.True(Output.Size(Assert.Single(Helpers.Engine("compress%", clips.Wide, "0.5"))) <= Output.Size(clips.Wide) / 2);
         Assert.True(Output.Size(Assert.Single(Helpers.Engine("compressMB", clips.Wide, "0.1"))) <= 100_000);
+        // A redaction box from the frame's corner blacks out the corner pixels too.
+        var redacted = MediaTools.Redact(clips.Silent, new Annotations(null, [new RedactRegion(0, 0, 0.25, 0.25, RedactStyle.Blackout)]), 320, 240).Result;
+        var corner = Helpers.Media(clips.Dir, "corner.gray", "-i", redacted, "-frames:v", "1", "-vf", "crop=2:2:0:0", "-f", "rawvideo", "-pix_fmt", "gray");
+        Assert.All(File.ReadAllBytes(corner), luma => Assert.InRange(luma, 0, 40));
     }
 
     [Fact]
