@@ -112,7 +112,9 @@ public static class MetadataTools
 
     private static string WriteImage(string path, Dictionary<string, string> v)
     {
-        using var image = new MagickImage(path);
+        // Every frame of an animation or multi-page file is loaded, so the copy keeps them all.
+        using var images = new MagickImageCollection(path);
+        var image = images[0];
         var exif = image.GetExifProfile() ?? new ExifProfile();
         var iptc = image.GetIptcProfile() ?? new IptcProfile();
 
@@ -150,11 +152,10 @@ public static class MetadataTools
             foreach (var tag in exif.Values.Where(x => x.Tag.ToString().StartsWith("GPS")).ToList())
                 exif.RemoveValue(tag.Tag);
 
-        image.SetProfile(exif);
-        image.SetProfile(iptc);
+        foreach (var frame in images) { frame.SetProfile(exif); frame.SetProfile(iptc); }
         var ext = FileKinds.Ext(path);
         // The copy keeps the source format and extension, so only metadata changes.
-        return Output.Save(Output.For(path, ext, "metadata"), staged => image.Write(staged, image.Format));
+        return Output.Save(Output.For(path, ext, "metadata"), staged => images.Write(staged, image.Format));
     }
 
     private static readonly (string Id, string Label, string Key)[] MediaKeys =

@@ -86,6 +86,11 @@ public class ImageTests
         Assert.Contains("Harbour at dusk", Helpers.Cli("--meta", tagged).Output);
         var clean = Helpers.RunOne("Tools", "Remove metadata", tagged);
         Assert.DoesNotContain("Harbour", Helpers.Cli("--meta", clean).Output);
+        // A copy of an animation keeps every frame.
+        var anim = Helpers.Media(Path.GetDirectoryName(photo)!, "anim.gif", "-f", "lavfi", "-i", "testsrc=s=160x120:r=5", "-t", "1");
+        Helpers.Cli("--meta", anim, "title=Loop");
+        using var frames = new MagickImageCollection(Path.Combine(Path.GetDirectoryName(photo)!, "anim-metadata.gif"));
+        Assert.Equal(5, frames.Count);
     }
 
     [Fact]
