@@ -76,8 +76,8 @@ public static class Paginator
                 // whitespace never forces a break.
                 if (x + w > width - indent && x > 0 && !space) { rows.Add(row); row = new(); x = 0; }
                 // Whitespace at the start of a row is dropped so wrapped lines align with the
-                // indent.
-                if (space && x == 0) continue;
+                // indent; a code line keeps its own indentation.
+                if (space && x == 0 && block.Kind != BlockKind.Code) continue;
                 // A single piece wider than the whole measure is hard-split across rows instead of
                 // overflowing the margin.
                 if (w > width - indent)

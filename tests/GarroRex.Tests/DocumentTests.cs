@@ -66,6 +66,10 @@ public class DocumentTests
                         Assert.Contains(back.Blocks, b => b.Kind == BlockKind.ListItem && b.Plain == "Gas canister" && b.Level == 1);
                 }
             }
+            // A code line keeps its indentation in a PDF.
+            var code = Path.Combine(dir, "code.md");
+            File.WriteAllText(code, "# Code\n\n```\nif (x)\n    return y;\n```\n");
+            Assert.Matches(@"\n[ \t]+return y;", string.Join("\n", PdfTools.PlainText(Helpers.RunOne("Convert", "Convert to PDF", code))));
         }
         finally { Environment.SetEnvironmentVariable("GARROREX_NO_LIBREOFFICE", null); }
     }
