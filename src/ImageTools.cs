@@ -548,9 +548,10 @@ public static class ImageTools
         var files = FileKinds.NaturalSort(paths);
         // Every image is decoded before writing starts, so an unreadable file fails before any
         // output is saved.
-        var images = files.Select(p => Load(p, 3000)).ToList();
+        var images = new List<MagickImage>();
         try
         {
+            images.AddRange(files.Select(p => Load(p, 3000)));
             return Output.Save(Output.In(Output.Directory(files[0]), "Images", "pdf"),
                 staged => PdfTools.WriteImagePdf(images, staged));
         }

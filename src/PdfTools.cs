@@ -48,7 +48,10 @@ public static class PdfTools
                 // A document with no pages is rejected here, so every caller can assume page 0
                 // exists.
                 if (PDFiumCore.fpdfview.FPDF_GetPageCount(Handle) <= 0)
+                {
+                    PDFiumCore.fpdfview.FPDF_CloseDocument(Handle);
                     throw new OrbitException("Can't open " + Path.GetFileName(path));
+                }
             }
         }
 
@@ -300,7 +303,9 @@ public static class PdfTools
     {
         using var doc = new Doc(path);
         var images = new List<MagickImage>();
-        for (int i = 0; i < doc.PageCount; i++) images.Add(Render(doc, i, dpi));
+        // A page that fails to render releases the pages rendered before it.
+        try { for (int i = 0; i < doc.PageCount; i++) images.Add(Render(doc, i, dpi)); }
+        catch { foreach (var image in images) image.Dispose(); throw; }
         return images;
     }
 
