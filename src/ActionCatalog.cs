@@ -108,15 +108,15 @@ public static class ActionCatalog
 					e == "txt" ? "Transcript (TXT)" : "Convert to " + e.ToUpperInvariant(),
 					PerFile(u => SubtitleTools.Convert(u, e))) { Badge = e.ToUpperInvariant() }).ToList();
 			case FileKind.Archive:
-				var list2 = new List<OrbitAction>
+				var archive = new List<OrbitAction>
 				{
 					new("Extract", PerFile(ArchiveTools.Extract)) { Icon = "package-variant" },
 				};
 				foreach (var (label, format) in new[] { ("ZIP", "zip"), ("TAR", "tar"), ("GZIP", "tgz") })
 					if (Not(format, format == "tgz" ? "gz" : ""))
-						list2.Add(new OrbitAction("Convert to " + label,
+						archive.Add(new OrbitAction("Convert to " + label,
 							PerFile(u => ArchiveTools.Repack(u, format))) { Badge = label });
-				return list2;
+				return archive;
 			default:
 				return [];
 		}
@@ -124,18 +124,17 @@ public static class ActionCatalog
 
 	static List<OrbitAction> Tools(FileKind kind, IReadOnlyList<string> files)
 	{
-		var list = kind switch
+		return kind switch
 		{
-			FileKind.Image => files.Count == 1 ? ImageTools1() : MultiImageTools(),
+			FileKind.Image => files.Count == 1 ? SingleImageTools() : MultiImageTools(),
 			FileKind.Video => DropInfoIfMultiple(VideoTools(files), files),
 			FileKind.Audio => DropInfoIfMultiple(AudioToolList(files), files),
 			FileKind.Pdf => DropInfoIfMultiple(PdfToolList(files), files),
 			_ => [],
 		};
-		return list;
 	}
 
-	static List<OrbitAction> ImageTools1()
+	static List<OrbitAction> SingleImageTools()
 	{
 		var list = new List<OrbitAction>
 		{

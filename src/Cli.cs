@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace GarroRex;
 
 /// <summary>
@@ -78,7 +76,7 @@ public static class Cli
                 case "list":
                 {
                     var files = Existing(rest);
-                    foreach (var mode in (OrbitMode[])Enum.GetValues(typeof(OrbitMode)))
+                    foreach (var mode in Enum.GetValues<OrbitMode>())
                         Console.WriteLine(PrefNames.Title(mode) + ": " + string.Join(" | ",
                             ActionCatalog.Actions(mode, files).Where(a => !a.Interactive).Select(a => a.Title)));
                     return 0;
@@ -106,7 +104,7 @@ public static class Cli
                     var files = Existing(rest[1..]);
                     // Modes are searched in enum order and the first title match wins, so a title
                     // shared by two modes always runs in the earlier one.
-                    foreach (var mode in (OrbitMode[])Enum.GetValues(typeof(OrbitMode)))
+                    foreach (var mode in Enum.GetValues<OrbitMode>())
                     {
                         var action = ActionCatalog.Actions(mode, files).FirstOrDefault(a =>
                             string.Equals(a.Title, rest[0], StringComparison.OrdinalIgnoreCase));
@@ -235,7 +233,7 @@ public static class Cli
     static int List(string[] args)
     {
         var files = Files(args);
-        foreach (var mode in (OrbitMode[])Enum.GetValues(typeof(OrbitMode)))
+        foreach (var mode in Enum.GetValues<OrbitMode>())
             Console.WriteLine(PrefNames.Title(mode) + ": " + string.Join(" | ", ActionCatalog.Actions(mode, files).Select(a => a.Title)));
         return 0;
     }

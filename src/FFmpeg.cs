@@ -18,14 +18,14 @@ public static class FFmpeg
 			// The cached path is reused only while the file still exists; once it is gone the
 			// search runs again.
 			if (cached is not null && File.Exists(cached)) return cached;
-			var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+			var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 			var settings = Environment.GetEnvironmentVariable("GARROREX_FFMPEG");
 			// The environment variable wins only when it names an existing file; otherwise the
 			// fixed list is searched.
 			return cached = settings is { Length: > 0 } && File.Exists(settings) ? settings
 				: Shell.Find("ffmpeg",
 					WebTools.DownloadedFFmpeg ?? "",
-					System.IO.Path.Combine(programFiles, "Microsoft", "WinGet", "Links", "ffmpeg.exe"),
+					System.IO.Path.Combine(localAppData, "Microsoft", "WinGet", "Links", "ffmpeg.exe"),
 					@"C:\ffmpeg\bin\ffmpeg.exe",
 					"/usr/bin/ffmpeg", "/usr/local/bin/ffmpeg", "/opt/homebrew/bin/ffmpeg", "/snap/bin/ffmpeg");
 		}

@@ -1,7 +1,7 @@
 namespace GarroRex;
 
 /// <summary>
-/// What the file manager asks its Actions to work with.
+/// What a download keeps: the video, its sound, a picture, or the file as the server sends it.
 /// </summary>
 public enum DownloadMode { Video, Audio, Photo, Original }
 

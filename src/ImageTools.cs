@@ -163,7 +163,7 @@ public static class ImageTools
             RoundedRect(0, 0, tile, tile, gap).Draw(mask);
             tileImage.Composite(mask, CompositeOperator.DstIn);
 
-            int col = i % cols, row = (int)Math.Floor((double)i / cols);
+            int col = i % cols, row = i / cols;
             sheet.Composite(tileImage, gap + col * (tile + gap), gap + row * (tile + gap), CompositeOperator.Over);
         }
         // The collage is saved beside the first file after natural sorting.

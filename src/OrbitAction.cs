@@ -1,7 +1,7 @@
 namespace GarroRex;
 
 /// <summary>
-/// One suggested selection-action (Phase 2 Radial Orbit verb).
+/// One suggested selection-action (a Radial Orbit verb).
 /// Title/Work come from RankActions (single source of truth shared with the
 /// confirm card); Icon/Badge/Interactive are set by RadialPlanner, not the
 /// action catalog, because they are about how the verb is *asked*, not

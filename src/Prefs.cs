@@ -243,7 +243,7 @@ public sealed class Prefs
 		ext = ext == "oga" ? "ogg" : ext;
 		// Stored in kilobits, returned in bits per second: 192 becomes 192000. Zero, negative or
 		// missing means null, leaving the bitrate unset.
-		return AudioBitRate.TryGetValue(ext, out var k) && k > 0 ? k * 1000 : (int?)null;
+		return AudioBitRate.TryGetValue(ext, out var k) && k > 0 ? k * 1000 : null;
 	}
 
 	public ModeKey KeyFor(OrbitMode mode) => mode switch

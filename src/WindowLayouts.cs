@@ -76,7 +76,7 @@ public static class WindowLayouts
     /// layouts that aren't geometric.</summary>
     public static ScreenRect? Rect(this WindowLayout layout, ScreenRect area, double gap = 0)
     {
-        // The area is inset by half the gap, and each tile again by half in line 415. Two
+        // The area is inset by half the gap, and each tile again by half below. Two
         // neighbouring tiles then sit one full gap apart, and every tile sits one gap from the
         // screen edge.
         var a = area.Inset(gap / 2, gap / 2);
